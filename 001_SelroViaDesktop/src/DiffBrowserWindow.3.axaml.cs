@@ -1,0 +1,120 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+
+namespace SelroVia.Desktop;
+
+public partial class DiffBrowserWindow : Window
+{
+    /// <summary>
+    /// Bindings resolve by name against each item, so items need Index, Status, Title, Summary and
+    /// RowBrush.
+    /// </summary>
+    private static readonly FuncDataTemplate<object> PageRowTemplate = new((_, _) => BuildPageRow());
+
+    /// <summary>
+    /// Items need OldText, NewText, OldBrush and NewBrush.
+    /// </summary>
+    private static readonly FuncDataTemplate<object> DiffLineTemplate = new((_, _) => BuildDiffLine());
+
+    private static Control BuildPageRow()
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("34,78,*,102")
+        };
+
+        grid.Children.Add(new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding("Index"),
+            FontSize = 11,
+            VerticalAlignment = VerticalAlignment.Center
+        });
+
+        var status = new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding("Status"),
+            FontSize = 11,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(status, 1);
+        grid.Children.Add(status);
+
+        var title = new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding("Title"),
+            FontSize = 12,
+            FontWeight = FontWeight.SemiBold,
+            TextWrapping = TextWrapping.Wrap,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(0, 0, 6, 0),
+            MaxHeight = 110,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        Grid.SetColumn(title, 2);
+        grid.Children.Add(title);
+
+        var summary = new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding("Summary"),
+            FontSize = 10,
+            Foreground = new ImmutableSolidColorBrush(0xFF126A62),
+            VerticalAlignment = VerticalAlignment.Center,
+            TextWrapping = TextWrapping.Wrap
+        };
+        Grid.SetColumn(summary, 3);
+        grid.Children.Add(summary);
+
+        return new Border
+        {
+            [!Border.BackgroundProperty] = new Binding("RowBrush"),
+            Padding = new Thickness(6, 12, 6, 12),
+            BorderBrush = new ImmutableSolidColorBrush(0xFFD6E1D6),
+            BorderThickness = new Thickness(0, 0, 0, 1),
+            [!ToolTip.TipProperty] = new Binding("Title"),
+            Child = grid
+        };
+    }
+
+    private static Control BuildDiffLine()
+    {
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,12,*,12,*")
+        };
+
+        grid.Children.Add(new Border
+        {
+            [!Border.BackgroundProperty] = new Binding("OldBrush"),
+            Padding = new Thickness(12, 4, 12, 4),
+            MinHeight = 28,
+            Child = new SelectableTextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("OldText"),
+                TextWrapping = TextWrapping.Wrap,
+                FontSize = 14
+            }
+        });
+
+        var newSide = new Border
+        {
+            [!Border.BackgroundProperty] = new Binding("NewBrush"),
+            Padding = new Thickness(12, 4, 12, 4),
+            MinHeight = 28,
+            Child = new SelectableTextBlock
+            {
+                [!TextBlock.TextProperty] = new Binding("NewText"),
+                TextWrapping = TextWrapping.Wrap,
+                FontSize = 14
+            }
+        };
+        Grid.SetColumn(newSide, 4);
+        grid.Children.Add(newSide);
+
+        return grid;
+    }
+}
