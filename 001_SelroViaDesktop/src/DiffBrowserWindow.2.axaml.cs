@@ -178,8 +178,8 @@ public partial class DiffBrowserWindow : Window
             FontWeight = FontWeight.SemiBold,
             Foreground = Argb(0xFFFFFFFF)
         };
-        // "Title" resolves against the DataContext, not the window's own Title property set above.
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        // "Heading" resolves against the DataContext, not the window's own Title property set above.
+        title.Bind(TextBlock.TextProperty, new Binding("Heading"));
         titles.Children.Add(title);
 
         var subtitle = new TextBlock
@@ -188,7 +188,7 @@ public partial class DiffBrowserWindow : Window
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap
         };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Summary"));
         titles.Children.Add(subtitle);
         headerGrid.Children.Add(titles);
 
@@ -199,7 +199,7 @@ public partial class DiffBrowserWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(onlyChanges, 1);
-        onlyChanges.Bind(ToggleButton.IsCheckedProperty, new Binding("ShowOnlyChanges"));
+        onlyChanges.Bind(ToggleButton.IsCheckedProperty, new Binding("OnlyChanges"));
         headerGrid.Children.Add(onlyChanges);
 
         return new Border
@@ -233,7 +233,7 @@ public partial class DiffBrowserWindow : Window
             Margin = new Thickness(0, 0, 0, 12),
             FontSize = 12
         };
-        search.Bind(TextBox.TextProperty, new Binding("SearchText"));
+        search.Bind(TextBox.TextProperty, new Binding("Search"));
         listGrid.Children.Add(search);
 
         // There are four header texts for four columns: 34, 78, * and 102. The third column
@@ -268,10 +268,10 @@ public partial class DiffBrowserWindow : Window
         };
         Grid.SetRow(ConflictsTable, 2);
         ConflictsTable.Classes.Add("conflicts");
-        ConflictsTable.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
-        // SelectedItem is the root of every "SelectedItem.…" path in the comparison pane, so
+        ConflictsTable.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredItems"));
+        // Selected is the root of every "Selected.…" path in the comparison pane, so
         // changing the selection repopulates the cards, editors and texts.
-        ConflictsTable.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedItem"));
+        ConflictsTable.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Selected"));
         listGrid.Children.Add(ConflictsTable);
 
         return new Border
@@ -323,7 +323,7 @@ public partial class DiffBrowserWindow : Window
             Margin = new Thickness(12, 0)
         };
         Grid.SetColumn(middleHeader, 2);
-        middleHeader.Bind(TextBlock.TextProperty, new Binding("MiddleHeader"));
+        middleHeader.Bind(TextBlock.TextProperty, new Binding("CenterHeading"));
         ComparisonHeaders.Children.Add(middleHeader);
         var rightHeader = new TextBlock
         {
@@ -362,9 +362,9 @@ public partial class DiffBrowserWindow : Window
     {
         var cards = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*,12,*") };
 
-        // The left card reads from SelectedItem.Left in column 0, the right card from
-        // SelectedItem.Right in column 4, and the summary card sits in column 2 between them.
-        cards.Children.Add(CreateSideCard("SelectedItem.Left", 0));
+        // The left card reads from Selected.Left in column 0, the right card from
+        // Selected.Right in column 4, and the summary card sits in column 2 between them.
+        cards.Children.Add(CreateSideCard("Selected.Left", 0));
 
         var middleCard = new Border
         {
@@ -381,7 +381,7 @@ public partial class DiffBrowserWindow : Window
             FontSize = 12,
             Foreground = Argb(0xFF466142)
         };
-        summary.Bind(TextBlock.TextProperty, new Binding("ComparisonSummary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("CenterSummary"));
         middlePanel.Children.Add(summary);
         var mergeHint = new TextBlock
         {
@@ -389,19 +389,19 @@ public partial class DiffBrowserWindow : Window
             Foreground = Argb(0xFF637967),
             TextWrapping = TextWrapping.Wrap
         };
-        mergeHint.Bind(IsVisibleProperty, new Binding("HasMergeHint"));
-        mergeHint.Bind(TextBlock.TextProperty, new Binding("MergeHint"));
+        mergeHint.Bind(IsVisibleProperty, new Binding("HasProposal"));
+        mergeHint.Bind(TextBlock.TextProperty, new Binding("ProposalActionHint"));
         middlePanel.Children.Add(mergeHint);
         middleCard.Child = middlePanel;
         cards.Children.Add(middleCard);
 
-        cards.Children.Add(CreateSideCard("SelectedItem.Right", 4));
+        cards.Children.Add(CreateSideCard("Selected.Right", 4));
         return cards;
     }
 
     /// <summary>
-    /// sidePath is used as a binding prefix, so the side object must expose Brush, Title, Subtitle,
-    /// Meta and State.
+    /// sidePath is used as a binding prefix, so the side object must expose Color, Title, Context,
+    /// Modified and Tags, as ReadableEntry does.
     /// </summary>
     private static Control CreateSideCard(string sidePath, int column)
     {
@@ -420,7 +420,7 @@ public partial class DiffBrowserWindow : Window
             Margin = new Thickness(0, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        marker.Bind(Border.BackgroundProperty, new Binding(sidePath + ".Brush"));
+        marker.Bind(Border.BackgroundProperty, new Binding(sidePath + ".Color"));
         titleRow.Children.Add(marker);
         var title = new TextBlock
         {
@@ -439,7 +439,7 @@ public partial class DiffBrowserWindow : Window
             Foreground = Argb(0xFF617568),
             TextWrapping = TextWrapping.Wrap
         };
-        subtitle.Bind(TextBlock.TextProperty, new Binding(sidePath + ".Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding(sidePath + ".Context"));
         panel.Children.Add(subtitle);
 
         var meta = new TextBlock
@@ -447,7 +447,7 @@ public partial class DiffBrowserWindow : Window
             FontSize = 11,
             Foreground = Argb(0xFF617568)
         };
-        meta.Bind(TextBlock.TextProperty, new Binding(sidePath + ".Meta"));
+        meta.Bind(TextBlock.TextProperty, new Binding(sidePath + ".Modified"));
         panel.Children.Add(meta);
 
         var state = new TextBlock
@@ -456,7 +456,7 @@ public partial class DiffBrowserWindow : Window
             Foreground = Argb(0xFF126A62),
             TextWrapping = TextWrapping.Wrap
         };
-        state.Bind(TextBlock.TextProperty, new Binding(sidePath + ".State"));
+        state.Bind(TextBlock.TextProperty, new Binding(sidePath + ".Tags"));
         panel.Children.Add(state);
 
         card.Child = panel;
@@ -491,7 +491,7 @@ public partial class DiffBrowserWindow : Window
             Foreground = Argb(0xFF235442),
             TextWrapping = TextWrapping.Wrap
         };
-        noteInfoText.Bind(TextBlock.TextProperty, new Binding("NoteInfo"));
+        noteInfoText.Bind(TextBlock.TextProperty, new Binding("NoteContainmentHint"));
         var noteInfo = new Border
         {
             Background = Argb(0xFFE4EDE1),
@@ -499,7 +499,7 @@ public partial class DiffBrowserWindow : Window
             Padding = new Thickness(12, 9),
             Child = noteInfoText
         };
-        noteInfo.Bind(IsVisibleProperty, new Binding("HasNoteInfo"));
+        noteInfo.Bind(IsVisibleProperty, new Binding("HasNoteContainmentHint"));
         section.Children.Add(noteInfo);
 
         var editorHint = new TextBlock
@@ -509,12 +509,12 @@ public partial class DiffBrowserWindow : Window
             Foreground = Argb(0xFF637C6B),
             TextWrapping = TextWrapping.Wrap
         };
-        editorHint.Bind(IsVisibleProperty, new Binding("ShowEditors"));
+        editorHint.Bind(IsVisibleProperty, new Binding("ShowNoteEditors"));
         section.Children.Add(editorHint);
 
         // Several children share cells in this grid. diffRows spans all five columns, while the
         // editors, merged panel, proposal rows and preview overlap in column 2. The visibility
-        // bindings (ShowDiffView, ShowEditors, ShowMergedNote, HasProposalRows, HasMergedPreview)
+        // bindings (ShowTextDiff, ShowNoteEditors, ShowMergedNote, ShowProposalContent, ShowCommonContent)
         // decide which of them are visible.
         ContentColumns = new Grid
         {
@@ -524,27 +524,27 @@ public partial class DiffBrowserWindow : Window
 
         var diffRows = new ItemsControl { ItemTemplate = CreateDiffRowTemplate() };
         Grid.SetColumnSpan(diffRows, 5);
-        diffRows.Bind(IsVisibleProperty, new Binding("ShowDiffView"));
-        diffRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("DiffRows"));
+        diffRows.Bind(IsVisibleProperty, new Binding("ShowTextDiff"));
+        diffRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("TextRows"));
         ContentColumns.Children.Add(diffRows);
 
         // Each side editor allows 1,000,000 characters.
-        LeftNoteEditor = CreateNoteEditor("LeftNoteEditor", "SelectedItem.LeftNote.Text", 1000000);
-        ContentColumns.Children.Add(CreateEditorPanel("SelectedItem.LeftNote.IsEdited", "Text bearbeitet", LeftNoteEditor, 0));
+        LeftNoteEditor = CreateNoteEditor("LeftNoteEditor", "Selected.LeftEditor.Text", 1000000);
+        ContentColumns.Children.Add(CreateEditorPanel("Selected.LeftEditor.IsEdited", "Text bearbeitet", LeftNoteEditor, 0));
 
-        RightNoteEditor = CreateNoteEditor("RightNoteEditor", "SelectedItem.RightNote.Text", 1000000);
-        ContentColumns.Children.Add(CreateEditorPanel("SelectedItem.RightNote.IsEdited", "Text bearbeitet", RightNoteEditor, 4));
+        RightNoteEditor = CreateNoteEditor("RightNoteEditor", "Selected.RightEditor.Text", 1000000);
+        ContentColumns.Children.Add(CreateEditorPanel("Selected.RightEditor.IsEdited", "Text bearbeitet", RightNoteEditor, 4));
 
         var mergedPanel = new StackPanel { Spacing = 6 };
         Grid.SetColumn(mergedPanel, 2);
         mergedPanel.Bind(IsVisibleProperty, new Binding("ShowMergedNote"));
-        mergedPanel.Children.Add(CreateEditedLabel("SelectedItem.MergedNote.IsEdited", "Zusammengeführten Text bearbeitet"));
+        mergedPanel.Children.Add(CreateEditedLabel("Selected.MergedEditor.IsEdited", "Zusammengeführten Text bearbeitet"));
 
         // The merged editor allows 2,000,000 characters, which equals both side limits combined
         // (1,000,000 + 1,000,000).
-        MergedNoteEditor = CreateNoteEditor("MergedNoteEditor", "SelectedItem.MergedNote.Text", 2000000);
+        MergedNoteEditor = CreateNoteEditor("MergedNoteEditor", "Selected.MergedEditor.Text", 2000000);
         MergedNoteEditor.Background = Argb(0xFFF1F6ED);
-        MergedNoteEditor.Bind(IsVisibleProperty, new Binding("ShowEditors"));
+        MergedNoteEditor.Bind(IsVisibleProperty, new Binding("ShowNoteEditors"));
         mergedPanel.Children.Add(MergedNoteEditor);
 
         var mergedText = new SelectableTextBlock
@@ -554,9 +554,9 @@ public partial class DiffBrowserWindow : Window
             Margin = new Thickness(12, 4)
         };
         // The read-only merged text appears in diff view and the editor in edit view, both bound
-        // to the same MergedNote.Text.
-        mergedText.Bind(IsVisibleProperty, new Binding("ShowDiffView"));
-        mergedText.Bind(TextBlock.TextProperty, new Binding("SelectedItem.MergedNote.Text"));
+        // to the same MergedEditor.Text.
+        mergedText.Bind(IsVisibleProperty, new Binding("ShowTextDiff"));
+        mergedText.Bind(TextBlock.TextProperty, new Binding("Selected.MergedEditor.Text"));
         mergedPanel.Children.Add(mergedText);
 
         var recompute = new Button
@@ -566,14 +566,14 @@ public partial class DiffBrowserWindow : Window
             Padding = new Thickness(10, 6),
             HorizontalAlignment = HorizontalAlignment.Left
         };
-        recompute.Bind(Button.CommandProperty, new Binding("RecomputeProposalCommand"));
+        recompute.Bind(Button.CommandProperty, new Binding("RebuildNoteCommand"));
         recompute.Classes.Add("secondary");
         mergedPanel.Children.Add(recompute);
         ContentColumns.Children.Add(mergedPanel);
 
         var proposalRows = new ItemsControl { ItemTemplate = CreateProposalRowTemplate() };
         Grid.SetColumn(proposalRows, 2);
-        proposalRows.Bind(IsVisibleProperty, new Binding("HasProposalRows"));
+        proposalRows.Bind(IsVisibleProperty, new Binding("ShowProposalContent"));
         proposalRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("ProposalRows"));
         ContentColumns.Children.Add(proposalRows);
 
@@ -582,7 +582,7 @@ public partial class DiffBrowserWindow : Window
             TextWrapping = TextWrapping.Wrap,
             FontSize = 14
         };
-        previewText.Bind(TextBlock.TextProperty, new Binding("MergedPreview"));
+        previewText.Bind(TextBlock.TextProperty, new Binding("CommonText"));
         var preview = new Border
         {
             Background = Argb(0xFFEDF4EA),
@@ -591,7 +591,7 @@ public partial class DiffBrowserWindow : Window
             Child = previewText
         };
         Grid.SetColumn(preview, 2);
-        preview.Bind(IsVisibleProperty, new Binding("HasMergedPreview"));
+        preview.Bind(IsVisibleProperty, new Binding("ShowCommonContent"));
         ContentColumns.Children.Add(preview);
 
         section.Children.Add(ContentColumns);
@@ -636,13 +636,13 @@ public partial class DiffBrowserWindow : Window
 
     /// <summary>
     /// The "edited" label sits above the editor and shows only while the IsEdited path is true. The
-    /// whole panel is hidden unless ShowEditors is true.
+    /// whole panel is hidden unless ShowNoteEditors is true.
     /// </summary>
     private static Control CreateEditorPanel(string isEditedPath, string label, TextBox editor, int column)
     {
         var panel = new StackPanel { Spacing = 6 };
         Grid.SetColumn(panel, column);
-        panel.Bind(IsVisibleProperty, new Binding("ShowEditors"));
+        panel.Bind(IsVisibleProperty, new Binding("ShowNoteEditors"));
         panel.Children.Add(CreateEditedLabel(isEditedPath, label));
         panel.Children.Add(editor);
         return panel;
@@ -695,14 +695,14 @@ public partial class DiffBrowserWindow : Window
             Name = "PropertiesComparison",
             ItemTemplate = CreateComparisonFieldTemplate()
         };
-        PropertiesComparison.Bind(ItemsControl.ItemsSourceProperty, new Binding("ComparisonFields"));
+        PropertiesComparison.Bind(ItemsControl.ItemsSourceProperty, new Binding("FieldRows"));
         section.Children.Add(PropertiesComparison);
 
         return section;
     }
 
     /// <summary>
-    /// The panel is placed in row 2 of the comparison grid and is hidden while CanDecide is false.
+    /// The panel is placed in row 2 of the comparison grid and is hidden while CanChoose is false.
     /// </summary>
     private Control CreateDecisionPanel()
     {
@@ -713,7 +713,7 @@ public partial class DiffBrowserWindow : Window
             Margin = new Thickness(0, 16, 0, 0)
         };
         Grid.SetRow(decision, 2);
-        decision.Bind(IsVisibleProperty, new Binding("CanDecide"));
+        decision.Bind(IsVisibleProperty, new Binding("CanChoose"));
 
         var panel = new StackPanel { Spacing = 8 };
 
@@ -724,7 +724,7 @@ public partial class DiffBrowserWindow : Window
             Foreground = Argb(0xFF466142),
             Margin = new Thickness(12, 10, 12, 0)
         };
-        prompt.Bind(TextBlock.TextProperty, new Binding("DecisionPrompt"));
+        prompt.Bind(TextBlock.TextProperty, new Binding("KeepBothHint"));
         panel.Children.Add(prompt);
 
         ChoiceColumns = new Grid
@@ -735,15 +735,15 @@ public partial class DiffBrowserWindow : Window
 
         // The left and right labels are fixed text, while the middle label comes from
         // BothChoiceLabel.
-        LeftChoice = CreateChoiceButton("LeftChoice", "KeepLeftCommand", "IsLeftChosen", 0);
+        LeftChoice = CreateChoiceButton("LeftChoice", "ChooseLeftCommand", "IsLeftSelected", 0);
         LeftChoice.Content = "Links behalten";
         ChoiceColumns.Children.Add(LeftChoice);
 
-        BothChoice = CreateChoiceButton("BothChoice", "KeepBothCommand", "IsBothChosen", 2);
+        BothChoice = CreateChoiceButton("BothChoice", "ChooseBothCommand", "IsBothSelected", 2);
         BothChoice.Bind(ContentControl.ContentProperty, new Binding("BothChoiceLabel"));
         ChoiceColumns.Children.Add(BothChoice);
 
-        RightChoice = CreateChoiceButton("RightChoice", "KeepRightCommand", "IsRightChosen", 4);
+        RightChoice = CreateChoiceButton("RightChoice", "ChooseRightCommand", "IsRightSelected", 4);
         RightChoice.Content = "Rechts behalten";
         ChoiceColumns.Children.Add(RightChoice);
 
@@ -756,7 +756,7 @@ public partial class DiffBrowserWindow : Window
             Foreground = Argb(0xFF126A62),
             Margin = new Thickness(12, 0, 12, 10)
         };
-        status.Bind(TextBlock.TextProperty, new Binding("DecisionStatus"));
+        status.Bind(TextBlock.TextProperty, new Binding("SelectionDecision"));
         panel.Children.Add(status);
 
         decision.Child = panel;
@@ -804,15 +804,15 @@ public partial class DiffBrowserWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         });
 
-        // Like the decision panel, this button is shown only while CanDecide is true.
+        // Like the decision panel, this button is shown only while CanChoose is true.
         var next = new Button
         {
             Content = "Nächster offener Eintrag",
             Margin = new Thickness(0, 0, 10, 0)
         };
         Grid.SetColumn(next, 1);
-        next.Bind(Button.CommandProperty, new Binding("NextOpenCommand"));
-        next.Bind(IsVisibleProperty, new Binding("CanDecide"));
+        next.Bind(Button.CommandProperty, new Binding("NextCommand"));
+        next.Bind(IsVisibleProperty, new Binding("CanChoose"));
         next.Classes.Add("secondary");
         footerGrid.Children.Add(next);
 

@@ -11,13 +11,13 @@ namespace SelroVia.Desktop;
 public partial class DiffBrowserWindow : Window
 {
     /// <summary>
-    /// Bindings resolve by name against each item, so items need Index, Status, Title, Summary and
-    /// RowBrush.
+    /// Bindings resolve by name against each item, so items need Number, Kind, RowName, Decision and
+    /// StateBackground, as DiffItem has them.
     /// </summary>
     private static readonly FuncDataTemplate<object> PageRowTemplate = new((_, _) => BuildPageRow());
 
     /// <summary>
-    /// Items need OldText, NewText, OldBrush and NewBrush.
+    /// Items need Left, Right, LeftBackground and RightBackground, as DiffRow has them.
     /// </summary>
     private static readonly FuncDataTemplate<object> DiffLineTemplate = new((_, _) => BuildDiffLine());
 
@@ -30,14 +30,14 @@ public partial class DiffBrowserWindow : Window
 
         grid.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Index"),
+            [!TextBlock.TextProperty] = new Binding("Number"),
             FontSize = 11,
             VerticalAlignment = VerticalAlignment.Center
         });
 
         var status = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Status"),
+            [!TextBlock.TextProperty] = new Binding("Kind"),
             FontSize = 11,
             VerticalAlignment = VerticalAlignment.Center
         };
@@ -46,7 +46,7 @@ public partial class DiffBrowserWindow : Window
 
         var title = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Title"),
+            [!TextBlock.TextProperty] = new Binding("RowName"),
             FontSize = 12,
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
@@ -60,7 +60,7 @@ public partial class DiffBrowserWindow : Window
 
         var summary = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Summary"),
+            [!TextBlock.TextProperty] = new Binding("Decision"),
             FontSize = 10,
             Foreground = new ImmutableSolidColorBrush(0xFF126A62),
             VerticalAlignment = VerticalAlignment.Center,
@@ -71,11 +71,11 @@ public partial class DiffBrowserWindow : Window
 
         return new Border
         {
-            [!Border.BackgroundProperty] = new Binding("RowBrush"),
+            [!Border.BackgroundProperty] = new Binding("StateBackground"),
             Padding = new Thickness(6, 12, 6, 12),
             BorderBrush = new ImmutableSolidColorBrush(0xFFD6E1D6),
             BorderThickness = new Thickness(0, 0, 0, 1),
-            [!ToolTip.TipProperty] = new Binding("Title"),
+            [!ToolTip.TipProperty] = new Binding("RowName"),
             Child = grid
         };
     }
@@ -89,12 +89,12 @@ public partial class DiffBrowserWindow : Window
 
         grid.Children.Add(new Border
         {
-            [!Border.BackgroundProperty] = new Binding("OldBrush"),
+            [!Border.BackgroundProperty] = new Binding("LeftBackground"),
             Padding = new Thickness(12, 4, 12, 4),
             MinHeight = 28,
             Child = new SelectableTextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("OldText"),
+                [!TextBlock.TextProperty] = new Binding("Left"),
                 TextWrapping = TextWrapping.Wrap,
                 FontSize = 14
             }
@@ -102,12 +102,12 @@ public partial class DiffBrowserWindow : Window
 
         var newSide = new Border
         {
-            [!Border.BackgroundProperty] = new Binding("NewBrush"),
+            [!Border.BackgroundProperty] = new Binding("RightBackground"),
             Padding = new Thickness(12, 4, 12, 4),
             MinHeight = 28,
             Child = new SelectableTextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("NewText"),
+                [!TextBlock.TextProperty] = new Binding("Right"),
                 TextWrapping = TextWrapping.Wrap,
                 FontSize = 14
             }

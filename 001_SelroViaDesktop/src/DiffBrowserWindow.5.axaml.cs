@@ -12,7 +12,7 @@ public partial class DiffBrowserWindow : Window
     private const string ValueHeaderFg = "#64796B";
 
     /// <summary>
-    /// Every row builds all three cards, and the bound ShowPair and ShowSingle flags decide which
+    /// Every row builds all three cards, and the bound ShowSides and HasMiddle flags of a ComparisonFieldRow decide which
     /// ones appear, so one template serves both paired and single-value entries.
     /// </summary>
     private static Control BuildDiffRow()
@@ -24,9 +24,9 @@ public partial class DiffBrowserWindow : Window
             Margin = new Thickness(0, 0, 0, 5),
         };
 
-        grid.Children.Add(BuildValueCard(0, "ShowPair", "OldBackground", null, "OldValue"));
-        grid.Children.Add(BuildValueCard(2, "ShowSingle", null, SingleValueBg, "Value"));
-        grid.Children.Add(BuildValueCard(4, "ShowPair", "NewBackground", null, "NewValue"));
+        grid.Children.Add(BuildValueCard(0, "ShowSides", "LeftBackground", null, "Left"));
+        grid.Children.Add(BuildValueCard(2, "HasMiddle", null, SingleValueBg, "Middle"));
+        grid.Children.Add(BuildValueCard(4, "ShowSides", "RightBackground", null, "Right"));
 
         return grid;
     }
@@ -54,8 +54,8 @@ public partial class DiffBrowserWindow : Window
             FontSize = 10,
             Foreground = new ImmutableSolidColorBrush(Color.Parse(ValueHeaderFg)),
         };
-        // Each card repeats the entry's key above its value.
-        header.Bind(TextBlock.TextProperty, new Binding("Key"));
+        // Each card repeats the field's label above its value.
+        header.Bind(TextBlock.TextProperty, new Binding("Label"));
         stack.Children.Add(header);
 
         var value = new SelectableTextBlock

@@ -9,8 +9,6 @@ namespace SelroVia.Desktop;
 
 public partial class DiffBrowserWindow : Window
 {
-    public DiffBrowserWindow() => InitializeComponent();
-
     public DiffBrowserWindow(DiffBrowserViewModel model, WindowLayoutService? windowLayouts = null) : this()
     {
         DataContext = model;

@@ -5,11 +5,14 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media.Immutable;
 using SelroVia.Desktop.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace SelroVia.Desktop;
 
@@ -35,6 +38,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void InitializeComponent()
     {
+        AvaloniaXamlLoader.Load(this);
         var nameScope = new NameScope();
 
         Title = "SelroVia · Library Merger";
@@ -197,7 +201,7 @@ public partial class MainWindow : Window
         // renamed, the binding fails quietly and the panel stays hidden or empty.
         var savedPanel = new StackPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasSavedBackup"),
+            [!Visual.IsVisibleProperty] = new Binding("HasOutput"),
             Spacing = 7
         };
         savedPanel.Children.Add(new TextBlock
@@ -210,7 +214,7 @@ public partial class MainWindow : Window
         // The box is read-only so the saved path can be selected and copied but not edited.
         savedPanel.Children.Add(new TextBox
         {
-            [!TextBox.TextProperty] = new Binding("SavedBackupPath"),
+            [!TextBox.TextProperty] = new Binding("Output"),
             IsReadOnly = true,
             TextWrapping = TextWrapping.Wrap
         });
@@ -362,13 +366,13 @@ public partial class MainWindow : Window
         // view-model's Left and Right properties and stay unique within the name scope.
         cardsGrid.Children.Add(CreateBackupCard(
             0, "LINKES BACKUP", "A",
-            "LeftFileName", "LeftPath", "LeftSummary", "LeftStatus",
-            "SelectLeftCommand", "BrowseLeftCommand", "BrowseLeftBackup", nameScope));
+            "LeftName", "LeftPath", "LeftMetadata", "LeftStats",
+            "ChooseLeftCommand", "BrowseLeftCommand", "BrowseLeftBackup", nameScope));
 
         cardsGrid.Children.Add(CreateBackupCard(
             2, "RECHTES BACKUP", "B",
-            "RightFileName", "RightPath", "RightSummary", "RightStatus",
-            "SelectRightCommand", "BrowseRightCommand", "BrowseRightBackup", nameScope));
+            "RightName", "RightPath", "RightMetadata", "RightStats",
+            "ChooseRightCommand", "BrowseRightCommand", "BrowseRightBackup", nameScope));
 
         return cardsGrid;
     }
@@ -502,7 +506,7 @@ public partial class MainWindow : Window
 
         overview.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("AutomaticMergeHeadline"),
+            [!TextBlock.TextProperty] = new Binding("AutomaticSummary"),
             Foreground = SolidBrush(4279396962u),
             FontSize = 14,
             FontWeight = FontWeight.SemiBold,
@@ -511,7 +515,7 @@ public partial class MainWindow : Window
 
         overview.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("AutomaticMergeDescription"),
+            [!TextBlock.TextProperty] = new Binding("AutomaticSourceSummary"),
             Classes = { "caption" },
             TextWrapping = TextWrapping.Wrap
         });
@@ -564,7 +568,7 @@ public partial class MainWindow : Window
         // template is typed to it.
         overview.Children.Add(new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("AutomaticMergeRows"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("AutomaticRows"),
             ItemTemplate = new FuncDataTemplate<AutomaticMergeRow>((row, _) => BuildAutomaticMergeRow(row))
         });
 
@@ -581,13 +585,18 @@ public partial class MainWindow : Window
         {
             Name = "AutomaticMergeOverview",
             Classes = { "card" },
-            [!Visual.IsVisibleProperty] = new Binding("HasAutomaticMerge"),
+            [!Visual.IsVisibleProperty] = new Binding("HasAutomaticStats"),
             Child = overview
         };
         nameScope.Register("AutomaticMergeOverview", overviewCard);
 
         return overviewCard;
     }
+
+    /// <summary>
+    /// A row of the automatic-merge card, laid out by the AutomaticMergeRow template of MainWindow.axaml.
+    /// </summary>
+    private Control BuildAutomaticMergeRow(AutomaticMergeRow row) => DataTemplates[0].Build(row)!;
 
     /// <summary>
     /// The whole expander is disabled while not idle, so rules can't change during an analysis or
@@ -613,7 +622,7 @@ public partial class MainWindow : Window
         });
         header.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("ConflictRulesSummary"),
+            [!TextBlock.TextProperty] = new Binding("ConflictSummary"),
             FontSize = 13,
             FontWeight = FontWeight.SemiBold,
             Foreground = SolidBrush(4279396962u),
@@ -621,7 +630,7 @@ public partial class MainWindow : Window
         });
         header.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("ConflictRulesDescription"),
+            [!TextBlock.TextProperty] = new Binding("ConflictBreakdown"),
             Classes = { "caption" },
             TextWrapping = TextWrapping.Wrap
         });
@@ -636,7 +645,7 @@ public partial class MainWindow : Window
         body.Children.Add(new ProgressBar
         {
             IsIndeterminate = true,
-            [!Visual.IsVisibleProperty] = new Binding("IsAnalyzingConflicts"),
+            [!Visual.IsVisibleProperty] = new Binding("IsAnalyzing"),
             Height = 3,
             Foreground = SolidBrush(4279396962u)
         });
@@ -660,13 +669,13 @@ public partial class MainWindow : Window
         rulesGrid.Children.Add(CreateRuleLabel("Lesezeichen", 0, 4));
         // Notes bind to their own list, NoteConflictChoices, because notes offer an extra choice
         // the other categories don't. The others share ConflictChoices.
-        rulesGrid.Children.Add(CreateRuleComboBox("NoteConflictChoices", "NoteConflictChoice", 2, 0));
-        rulesGrid.Children.Add(CreateRuleComboBox("ConflictChoices", "MarkingConflictChoice", 2, 2));
-        rulesGrid.Children.Add(CreateRuleComboBox("ConflictChoices", "BookmarkConflictChoice", 2, 4));
+        rulesGrid.Children.Add(CreateRuleComboBox("NotePolicies", "NotesPolicy", 2, 0));
+        rulesGrid.Children.Add(CreateRuleComboBox("SidePolicies", "MarkingsPolicy", 2, 2));
+        rulesGrid.Children.Add(CreateRuleComboBox("SidePolicies", "BookmarksPolicy", 2, 4));
         rulesGrid.Children.Add(CreateRuleLabel("Eingabefelder", 4, 0));
         rulesGrid.Children.Add(CreateRuleLabel("Playlists", 4, 2));
-        rulesGrid.Children.Add(CreateRuleComboBox("ConflictChoices", "InputFieldConflictChoice", 6, 0));
-        rulesGrid.Children.Add(CreateRuleComboBox("ConflictChoices", "PlaylistConflictChoice", 6, 2));
+        rulesGrid.Children.Add(CreateRuleComboBox("SidePolicies", "InputFieldsPolicy", 6, 0));
+        rulesGrid.Children.Add(CreateRuleComboBox("SidePolicies", "PlaylistsPolicy", 6, 2));
         body.Children.Add(rulesGrid);
 
         var expander = new Expander
@@ -738,13 +747,13 @@ public partial class MainWindow : Window
         };
         statusPanel.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("StatusMessage"),
+            [!TextBlock.TextProperty] = new Binding("Status"),
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap
         });
         statusPanel.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("StatusDetail"),
+            [!TextBlock.TextProperty] = new Binding("SolvedText"),
             Classes = { "caption" }
         });
         statusGrid.Children.Add(statusPanel);
@@ -762,7 +771,7 @@ public partial class MainWindow : Window
         {
             Content = "Abbrechen",
             [!Button.CommandProperty] = new Binding("CancelCommand"),
-            [!Visual.IsVisibleProperty] = new Binding("CanCancel"),
+            [!Visual.IsVisibleProperty] = new Binding("IsBusy"),
             Classes = { "secondary" }
         });
         actions.Children.Add(new Button

@@ -3,7 +3,6 @@ using Avalonia.Interactivity;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using SelroVia.Core;
-using SelroVia.Desktop.PortUI;
 using System.Text.Json;
 
 namespace SelroVia.Desktop;

@@ -51,23 +51,14 @@ public partial class MainWindow : Window
         return browser.ShowDialog(this);
     }
 
-    private async Task<ConflictResolution?> ReviewAsync(
+    /// <summary>
+    /// Conflicts and differences are shown in the diff browser.
+    /// </summary>
+    private Task<ConflictResolution?> ReviewAsync(
         BridgeEvent message,
         bool readOnly,
         CancellationToken token)
-    {
-        var decision = new TaskCompletionSource<ConflictResolution?>();
-        var dialog = new ConflictDialog(message, readOnly);
-        // The handler is attached before ShowDialog so the result is captured even if the dialog
-        // closes immediately.
-        dialog.Closed += (_, _)
-            => decision.TrySetResult(token.IsCancellationRequested
-                ? null : dialog.Resolution);
-        await dialog.ShowDialog(this);
-        // Closing the dialog completes this task, so the caller only continues after the user has
-        // finished with the conflict; a cancelled token yields null whatever the dialog held.
-        return await decision.Task;
-    }
+        => PromptConflictsAsync(message, readOnly, token);
 
     private async Task<string?> PickBackupAsync(string title)
     {

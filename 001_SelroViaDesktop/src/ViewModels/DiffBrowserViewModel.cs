@@ -19,14 +19,14 @@ public sealed class DiffBrowserViewModel : ObservableObject
             // RefreshContainment.
             item.LeftEditor.PropertyChanged += (_, e) =>
             {
-                if (ReferenceEquals(Selected, item) && e.PropertyName == nameof(CarefulTextEditor.Text))
+                if (ReferenceEquals(Selected, item) && e.PropertyName == nameof(NoteTextDraft.Text))
                 {
                     RefreshContainment();
                 }
             };
             item.RightEditor.PropertyChanged += (_, e) =>
             {
-                if (ReferenceEquals(Selected, item) && e.PropertyName == nameof(CarefulTextEditor.Text))
+                if (ReferenceEquals(Selected, item) && e.PropertyName == nameof(NoteTextDraft.Text))
                 {
                     RefreshContainment();
                 }
@@ -177,7 +177,7 @@ public sealed class DiffBrowserViewModel : ObservableObject
             if (item is null || item.Message.Category != "notes") return "";
             return SelroVia.Core.NoteContainment.Compare(item.LeftEditor.Text, item.RightEditor.Text) switch
             {
-                SelroVia.Core.NoteTextRelation.Identical =>
+                SelroVia.Core.NoteTextRelation.Equal =>
                     "Beide Notiztexte sind identisch. Prüfe Titel, Tags und Bezug, bevor du eine Version wählst.",
                 SelroVia.Core.NoteTextRelation.LeftContainsRight =>
                     "Links enthält bereits den vollständigen rechten Notiztext. Vorschlag: Links behalten. Prüfe dazu auch Titel, Tags und Bezug.",
