@@ -27,15 +27,16 @@ public sealed class Entry(string key, Row row, JsonObject tuple)
     public List<long> TagIds { get; init; } = [];
     public string Group { get; init; } = "";
 
-    public string Signature
+    private string? signature;
+
+    public string Signature => signature ??= Comparable();
+
+    private string Comparable()
     {
-        get
-        {
-            var copy = Tuple.DeepClone().AsObject();
-            copy["model"]!.AsObject().Remove("lastModified");
-            copy["model"]!.AsObject().Remove("created");
-            return copy.ToJsonString();
-        }
+        var copy = Tuple.DeepClone().AsObject();
+        copy["model"]!.AsObject().Remove("lastModified");
+        copy["model"]!.AsObject().Remove("created");
+        return copy.ToJsonString();
     }
 }
 

@@ -36,7 +36,7 @@ public static class Inspection
             Description = entry.FullName == "manifest.json" ? "Beschreibt das Backup: Gerät, Datum, Schema und Name der Datenbank."
                 : entry.FullName == backup.DatabaseName ? "SQLite-Datenbank mit Notizen, Markierungen, Lesezeichen, Eingabefeldern und Playlists."
                 : "Weitere Datei des Backups, etwa ein Bild oder eine Mediendatei.",
-            Text = TextEndings.Contains(Path.GetExtension(entry.Name).ToLowerInvariant()) ? new StreamReader(entry.Open()).ReadToEnd() : ""
+            Text = TextEndings.Contains(Path.GetExtension(entry.Name).ToLowerInvariant()) ? Read(entry) : ""
         }).ToArray();
         var connection = backup.Connection;
         var tables = Backup.TableNames(connection).Select(name => new InspectionTable
@@ -48,6 +48,12 @@ public static class Inspection
             Columns = Columns(connection, name)
         }).ToArray();
         return new BackupInspection { Files = files, Tables = tables };
+    }
+
+    private static string Read(ZipArchiveEntry entry)
+    {
+        using var reader = new StreamReader(entry.Open());
+        return reader.ReadToEnd();
     }
 
     private static InspectionColumn[] Columns(Microsoft.Data.Sqlite.SqliteConnection connection, string table)

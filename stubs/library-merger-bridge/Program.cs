@@ -9,7 +9,8 @@ using SelroVia.Core;
 
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault };
 void Emit(BridgeEvent message) => Console.Out.WriteLine(JsonSerializer.Serialize(message, json));
-Console.Out.Flush();
+// The request may name paths beyond ASCII; the client writes UTF-8.
+Console.InputEncoding = System.Text.Encoding.UTF8;
 try
 {
     var request = JsonSerializer.Deserialize<BridgeRequest>(Console.In.ReadLine() ?? "", json) ?? throw new InvalidDataException("Leere Anfrage.");
