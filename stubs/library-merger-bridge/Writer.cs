@@ -57,12 +57,11 @@ public sealed class Writer(Plan plan, string work)
         switch (pair.Choice)
         {
             case "leftSide" when pair.Category == "notes" && pair.Edits?.Left is string text:
-                Execute("UPDATE Note SET Content = @content WHERE NoteId = @id", ("@content", text), ("@id", left.Row.Long("NoteId")));
+                SetContent(left, text);
                 break;
             case "rightSide":
                 Replace(pair.Category, left, right);
-                if (pair.Category == "notes" && pair.Edits?.Right is string edited)
-                    Execute("UPDATE Note SET Content = @content WHERE NoteId = @id", ("@content", edited), ("@id", left.Row.Long("NoteId")));
+                if (pair.Category == "notes" && pair.Edits?.Right is string edited) SetContent(left, edited);
                 break;
             case "both" when pair.Category == "notes":
                 var noteId = left.Row.Long("NoteId");
@@ -79,6 +78,9 @@ public sealed class Writer(Plan plan, string work)
                 break;
         }
     }
+
+    private void SetContent(Entry note, string text)
+        => Execute("UPDATE Note SET Content = @content WHERE NoteId = @id", ("@content", text), ("@id", note.Row.Long("NoteId")));
 
     /// <summary>Adds a right entry; a kept-both marking gets a new guid, a bookmark a free slot.</summary>
     private void Add(string category, Entry entry, int? slot, string? newGuid = null)
@@ -169,24 +171,27 @@ public sealed class Writer(Plan plan, string work)
     /// <summary>Column names come from the backup's own tables; every value is a parameter.</summary>
     private long Insert(string table, Row row, string? key, params (string Column, object? Value)[] set)
     {
-        var columns = row.Keys.Where(x => !x.Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
-        var values = columns.Select((column, i) => ($"@p{i}", set.Any(x => x.Column == column) ? set.First(x => x.Column == column).Value : row[column])).ToArray();
-        Execute($"INSERT INTO \"{table}\" ({string.Join(", ", columns.Select(x => $"\"{x}\""))}) VALUES ({string.Join(", ", values.Select(x => x.Item1))})", values);
+        var (columns, values) = Columns(row, key, set);
+        Execute($"INSERT INTO \"{table}\" ({string.Join(", ", columns.Select(x => $"\"{x}\""))}) VALUES ({string.Join(", ", values.Select(x => x.Name))})", values);
         return (long)Backup.Query(db, "SELECT last_insert_rowid() AS id")[0]["id"]!;
     }
 
     private void Update(string table, string key, long id, Row row, params (string Column, object? Value)[] set)
     {
+        var (columns, values) = Columns(row, key, set);
+        Execute($"UPDATE \"{table}\" SET {string.Join(", ", columns.Select((x, i) => $"\"{x}\" = {values[i].Name}"))} WHERE \"{key}\" = @id", [.. values, ("@id", id)]);
+    }
+
+    /// <summary>The row's columns but its key, each as a parameter holding the row's value or the one set.</summary>
+    private static (List<string> Columns, (string Name, object? Value)[] Values) Columns(Row row, string? key, (string Column, object? Value)[] set)
+    {
         var columns = row.Keys.Where(x => !x.Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
-        var values = columns.Select((column, i) => ($"@p{i}", set.Any(x => x.Column == column) ? set.First(x => x.Column == column).Value : row[column])).Append(("@id", (object?)id)).ToArray();
-        Execute($"UPDATE \"{table}\" SET {string.Join(", ", columns.Select((x, i) => $"\"{x}\" = @p{i}"))} WHERE \"{key}\" = @id", values);
+        return (columns, columns.Select((column, i) => ($"@p{i}", set.Any(x => x.Column == column) ? set.First(x => x.Column == column).Value : row[column])).ToArray());
     }
 
     private void Execute(string sql, params (string Name, object? Value)[] parameters)
     {
-        using var command = db.CreateCommand();
-        command.CommandText = sql;
-        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+        using var command = Backup.Command(db, sql, parameters);
         command.ExecuteNonQuery();
     }
 

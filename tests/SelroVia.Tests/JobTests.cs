@@ -18,12 +18,6 @@ public class JobTests
         return model;
     }
 
-    private static (string Left, string Right, string Output) Backups()
-    {
-        var folder = Folder();
-        return (Write(Path.Combine(folder, "links.jwlibrary"), TestBackup.Left), Write(Path.Combine(folder, "rechts.jwlibrary"), TestBackup.Right), Path.Combine(folder, "neu.jwlibrary"));
-    }
-
     [Fact]
     public async Task ChoosingABackupFillsItsCard()
     {

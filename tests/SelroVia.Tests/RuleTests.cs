@@ -67,8 +67,7 @@ public class RuleTests
     [Fact]
     public async Task PoliciesDecideBeforeReviewAndKeepBothGoesToReviewWhereItIsImpossible()
     {
-        var folder = Folder();
-        var (left, right, output) = (Write(Path.Combine(folder, "l.jwlibrary"), TestBackup.Left), Write(Path.Combine(folder, "r.jwlibrary"), TestBackup.Right), Path.Combine(folder, "o.jwlibrary"));
+        var (left, right, output) = Backups();
         var policies = new Dictionary<string, string> { ["notes"] = "chooseNewest", ["markings"] = "chooseRight", ["bookmarks"] = "chooseBoth", ["inputFields"] = "chooseBoth", ["playlists"] = "chooseLeft" };
         BridgeEvent? reviewed = null;
         var result = await Merge(left, right, output, policies, batch => { reviewed = batch; return batch.Conflicts!.ToDictionary(x => x.Key!, _ => "leftSide"); });

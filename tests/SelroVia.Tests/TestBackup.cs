@@ -89,6 +89,13 @@ public static class TestBackup
         return path;
     }
 
+    /// <summary>The left and right backups in a new folder, and a name for the merged one.</summary>
+    public static (string Left, string Right, string Output) Backups()
+    {
+        var folder = Folder();
+        return (Write(Path.Combine(folder, "links.jwlibrary"), Left), Write(Path.Combine(folder, "rechts.jwlibrary"), Right), Path.Combine(folder, "neu.jwlibrary"));
+    }
+
     public static BridgeClient Client() => new(Path.Combine(AppContext.BaseDirectory, "Backend", "library-merger-bridge.exe"));
 
     public static List<string[]> Query(string backup, string sql)
