@@ -63,19 +63,22 @@ public sealed partial class WindowLayoutStore
             return;
         lock (gate)
         {
-            // Another local instance may replace the same file between read and
-            // move; retry briefly after losing that race.
+            // Another local instance may hold the lock file below while it reads and moves; retry
+            // briefly after losing that race.
             for (var attempt = 0; attempt < 5; attempt++)
             {
                 string? temporary = null;
                 try
                 {
+                    var destination = Path.GetFullPath(path);
+                    Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                    // The exclusive lock file keeps other instances from reading and moving in
+                    // between; while another holds it, opening throws IOException.
+                    using var guard = new FileStream(destination + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                     // Reading again inside each attempt merges with entries other instances wrote
                     // meanwhile, instead of overwriting them with an old copy.
                     var values = Read(false);
                     values[key] = layout;
-                    var destination = Path.GetFullPath(path);
-                    Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                     // A unique temporary name per attempt keeps concurrent writers from sharing
                     // one temporary file, and the replacing move means readers see either the old
                     // or the new file.

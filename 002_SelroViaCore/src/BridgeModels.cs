@@ -77,7 +77,7 @@ public sealed class BridgeClient(string executable)
 			// Deletes only a folder that lies strictly inside the expected root, so a path outside
 			// that root is never removed recursively; delete failures are ignored so cleanup
 			// cannot hide the real outcome.
-			if (work.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) try { Directory.Delete(work, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+			if (work.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) try { Directory.Delete(work, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
 		}
 	}
 

@@ -95,6 +95,8 @@ public class JobTests
             review.ChooseRightCommand.Execute(null); // input field
             review.ChooseLeftCommand.Execute(null); // playlist item
             Assert.True(review.CanConfirm);
+            review.Selected = review.Items.Single(x => x.Kind == "Markierung");
+            Assert.All(review.ProposalRows, row => Assert.True(row.ShowHeading && row.Heading == "Johannes 3"));
             return Task.FromResult<ConflictResolution?>(review.Resolution);
         });
         model.MergeCommand.Execute(null);

@@ -34,7 +34,7 @@ public sealed record ProposalRow(
     public string Color => Entry.Color;
     public string ColorLabel => Entry.Fields.GetValueOrDefault("Farbe", "");
     public string Tags => Entry.Tags;
-    public bool ShowHeading => Entry.Kind != "Markierung";
+    public bool ShowHeading => Heading.Length > 0;
     public bool HasContext => Context.Length > 0;
     public bool HasTags => Tags.Length > 0;
     public bool HasExtra => Extra.Length > 0;
