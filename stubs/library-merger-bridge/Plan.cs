@@ -117,7 +117,7 @@ public sealed class Plan
             var index = used.GetValueOrDefault(pair.Right!.Group);
             used[pair.Right.Group] = index + 1;
             var free = freeSlots[pair.Right.Group];
-            slots[pair] = ExistingSlot(pair, Left) is int existing ? null : index < free.Length ? free[index] : throw new InvalidDataException("Für ein weiteres Lesezeichen ist kein Platz frei.");
+            slots[pair] = ExistingSlot(pair, Left) != null ? null : index < free.Length ? free[index] : throw new InvalidDataException("Für ein weiteres Lesezeichen ist kein Platz frei.");
         }
         return slots;
     }

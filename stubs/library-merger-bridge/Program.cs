@@ -27,7 +27,6 @@ try
         case "analyze":
         case "compare":
         case "merge":
-            if (request.Action == "merge" && File.Exists(request.Output)) throw new IOException("Die Zieldatei existiert bereits. Wähle einen neuen Dateinamen.");
             var reading = request.Action != "analyze";
             if (reading) Emit(new BridgeEvent { Type = "progress", Progress = 5, Message = "Backups werden gelesen …" });
             using (var left = new Backup(request.Left ?? "", work, "left").Load())

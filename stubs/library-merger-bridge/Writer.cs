@@ -31,8 +31,8 @@ public sealed class Writer(Plan plan, string work)
             {
                 foreach (var id in Right.Tags.Keys) Tag(id);
                 foreach (var map in Right.TagMaps.Where(x => x.Long("LocationId") != null))
-                    if (Location(map.Long("LocationId")) is long location && Backup.Query(db, "SELECT 1 FROM TagMap WHERE TagId = @tag AND LocationId = @location", ("@tag", Tag(map.Long("TagId")!.Value)), ("@location", location)).Count == 0)
-                        TagMap(Tag(map.Long("TagId")!.Value), location: location);
+                    if (Location(map.Long("LocationId")) is long location && Tag(map.Long("TagId")!.Value) is var tag && Backup.Query(db, "SELECT 1 FROM TagMap WHERE TagId = @tag AND LocationId = @location", ("@tag", tag), ("@location", location)).Count == 0)
+                        TagMap(tag, location: location);
                 var slots = plan.BookmarkSlots();
                 // Markings go first, so that notes find the markings they are attached to.
                 foreach (var pair in plan.Pairs.OrderBy(x => x.Category != "markings"))
@@ -186,7 +186,8 @@ public sealed class Writer(Plan plan, string work)
     private static (List<string> Columns, (string Name, object? Value)[] Values) Columns(Row row, string? key, (string Column, object? Value)[] set)
     {
         var columns = row.Keys.Where(x => !x.Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
-        return (columns, columns.Select((column, i) => ($"@p{i}", set.Any(x => x.Column == column) ? set.First(x => x.Column == column).Value : row[column])).ToArray());
+        var values = set.ToDictionary(x => x.Column, x => x.Value);
+        return (columns, columns.Select((column, i) => ($"@p{i}", values.TryGetValue(column, out var value) ? value : row[column])).ToArray());
     }
 
     private void Execute(string sql, params (string Name, object? Value)[] parameters)
