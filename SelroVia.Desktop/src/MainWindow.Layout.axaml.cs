@@ -76,7 +76,7 @@ public partial class MainWindow : Window
 
         headerGrid.Children.Add(new Border
         {
-            Background = SolidBrush(4280963402u),
+            Background = SolidBrush(0xFF2A514A),
             CornerRadius = new CornerRadius(10),
             Width = 46,
             Height = 46,
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             Child = new Path
             {
                 Data = Geometry.Parse("M 3,4 L 10,4 L 15,10 L 22,10 M 18,6 L 22,10 L 18,14 M 3,20 L 10,20 L 15,14 L 22,14"),
-                Stroke = SolidBrush(4291356363u),
+                Stroke = SolidBrush(0xFFC8E6CB),
                 StrokeThickness = 2,
                 Width = 28,
                 Height = 28,
@@ -103,20 +103,20 @@ public partial class MainWindow : Window
             Text = "SelroVia",
             FontSize = 23,
             FontWeight = FontWeight.SemiBold,
-            Foreground = SolidBrush(uint.MaxValue)
+            Foreground = SolidBrush(0xFFFFFFFF)
         });
         titlePanel.Children.Add(new TextBlock
         {
             Text = "Deine Notizen. Gemeinsam an einem Ort.",
             FontSize = 12,
-            Foreground = SolidBrush(4290564295u)
+            Foreground = SolidBrush(0xFFBCD0C7)
         });
         headerGrid.Children.Add(titlePanel);
 
         headerGrid.Children.Add(new Border
         {
             [Grid.ColumnProperty] = 2,
-            Background = SolidBrush(4280831559u),
+            Background = SolidBrush(0xFF284E47),
             CornerRadius = new CornerRadius(20),
             Padding = new Thickness(13, 7),
             VerticalAlignment = VerticalAlignment.Center,
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
                 FontSize = 10,
                 FontWeight = FontWeight.SemiBold,
                 LetterSpacing = 1.1,
-                Foreground = SolidBrush(4291880406u)
+                Foreground = SolidBrush(0xFFD0E5D6)
             }
         });
 
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
 
         return new Border
         {
-            Background = SolidBrush(4279712824u),
+            Background = SolidBrush(0xFF173C38),
             Padding = new Thickness(32, 23),
             Child = headerGrid
         };
@@ -180,18 +180,18 @@ public partial class MainWindow : Window
             Text = "Deine Originale bleiben erhalten.",
             FontWeight = FontWeight.SemiBold,
             FontSize = 13,
-            Foreground = SolidBrush(4281685310u)
+            Foreground = SolidBrush(0xFF35553E)
         });
         originalsPanel.Children.Add(new TextBlock
         {
             Text = "Das Ergebnis wird als neue .jwlibrary-Datei gespeichert. Importiere es anschließend in JW Library.",
             FontSize = 12,
-            Foreground = SolidBrush(4283921499u),
+            Foreground = SolidBrush(0xFF57745B),
             TextWrapping = TextWrapping.Wrap
         });
         content.Children.Add(new Border
         {
-            Background = SolidBrush(4293390053u),
+            Background = SolidBrush(0xFFE7EEE5),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(17, 14),
             Child = originalsPanel
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
             Text = "GESPEICHERTES BACKUP",
             FontSize = 11,
             FontWeight = FontWeight.SemiBold,
-            Foreground = SolidBrush(4279396962u)
+            Foreground = SolidBrush(0xFF126A62)
         });
         // The box is read-only so the saved path can be selected and copied but not edited.
         savedPanel.Children.Add(new TextBox
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         {
             Text = "Unabhängiges Projekt · Basierend auf go-library-merger von SolvaRo · Keine Verbindung zu Watch Tower.",
             FontSize = 10,
-            Foreground = SolidBrush(4286747013u),
+            Foreground = SolidBrush(0xFF829185),
             TextWrapping = TextWrapping.Wrap
         });
 
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
         {
             Text = "Führe deine JW Library® Backups zusammen und entscheide selbst bei Konflikten.",
             FontSize = 14,
-            Foreground = SolidBrush(4284182632u),
+            Foreground = SolidBrush(0xFF5B7068),
             TextWrapping = TextWrapping.Wrap
         });
         introGrid.Children.Add(introText);
@@ -263,7 +263,7 @@ public partial class MainWindow : Window
         introGrid.Children.Add(new Border
         {
             [Grid.ColumnProperty] = 1,
-            Background = SolidBrush(4293193190u),
+            Background = SolidBrush(0xFFE4EDE6),
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(10, 5),
             VerticalAlignment = VerticalAlignment.Top,
@@ -272,7 +272,7 @@ public partial class MainWindow : Window
             {
                 Text = "WINDOWS · v0.8.2",
                 FontSize = 10,
-                Foreground = SolidBrush(4283394653u),
+                Foreground = SolidBrush(0xFF4F6A5D),
                 FontWeight = FontWeight.SemiBold
             }
         });
@@ -317,14 +317,14 @@ public partial class MainWindow : Window
 
         step.Children.Add(new Border
         {
-            Background = SolidBrush(isCurrent ? 4279396962u : 4292995554u),
+            Background = SolidBrush(isCurrent ? 0xFF126A62 : 0xFFE1E9E2),
             CornerRadius = new CornerRadius(14),
             Width = 26,
             Height = 26,
             Child = new TextBlock
             {
                 Text = number,
-                Foreground = SolidBrush(isCurrent ? uint.MaxValue : 4282737749u),
+                Foreground = SolidBrush(isCurrent ? 0xFFFFFFFF : 0xFF456455),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
                 FontWeight = FontWeight.SemiBold
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
         [Grid.ColumnProperty] = column,
         Text = "→",
         Margin = new Thickness(16, 0),
-        Foreground = SolidBrush(4288327329u),
+        Foreground = SolidBrush(0xFF9AAEA1),
         VerticalAlignment = VerticalAlignment.Center
     };
 
@@ -403,7 +403,7 @@ public partial class MainWindow : Window
             FontSize = 11,
             FontWeight = FontWeight.SemiBold,
             LetterSpacing = 1.3,
-            Foreground = SolidBrush(4283593576u)
+            Foreground = SolidBrush(0xFF527368)
         });
         headingGrid.Children.Add(new TextBlock
         {
@@ -411,7 +411,7 @@ public partial class MainWindow : Window
             Text = letter,
             FontSize = 13,
             FontWeight = FontWeight.Bold,
-            Foreground = SolidBrush(4288591524u)
+            Foreground = SolidBrush(0xFF9EB6A4)
         });
         card.Children.Add(headingGrid);
 
@@ -431,21 +431,21 @@ public partial class MainWindow : Window
         {
             [!TextBlock.TextProperty] = new Binding(summaryPath),
             FontSize = 12,
-            Foreground = SolidBrush(4284839789u),
+            Foreground = SolidBrush(0xFF65776D),
             TextWrapping = TextWrapping.Wrap,
             MinHeight = 35
         });
 
         card.Children.Add(new Border
         {
-            Background = SolidBrush(4294244339u),
+            Background = SolidBrush(0xFFF4F7F3),
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(10, 8),
             Child = new TextBlock
             {
                 [!TextBlock.TextProperty] = new Binding(filePath),
                 FontSize = 11,
-                Foreground = SolidBrush(4285694838u),
+                Foreground = SolidBrush(0xFF728376),
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 [!ToolTip.TipProperty] = new Binding(filePath)
             }
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
         {
             [!TextBlock.TextProperty] = new Binding(statusPath),
             FontSize = 11,
-            Foreground = SolidBrush(4279396962u),
+            Foreground = SolidBrush(0xFF126A62),
             TextWrapping = TextWrapping.Wrap
         });
 
@@ -507,7 +507,7 @@ public partial class MainWindow : Window
         overview.Children.Add(new TextBlock
         {
             [!TextBlock.TextProperty] = new Binding("AutomaticSummary"),
-            Foreground = SolidBrush(4279396962u),
+            Foreground = SolidBrush(0xFF126A62),
             FontSize = 14,
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap
@@ -625,7 +625,7 @@ public partial class MainWindow : Window
             [!TextBlock.TextProperty] = new Binding("ConflictSummary"),
             FontSize = 13,
             FontWeight = FontWeight.SemiBold,
-            Foreground = SolidBrush(4279396962u),
+            Foreground = SolidBrush(0xFF126A62),
             TextWrapping = TextWrapping.Wrap
         });
         header.Children.Add(new TextBlock
@@ -647,13 +647,13 @@ public partial class MainWindow : Window
             IsIndeterminate = true,
             [!Visual.IsVisibleProperty] = new Binding("IsAnalyzing"),
             Height = 3,
-            Foreground = SolidBrush(4279396962u)
+            Foreground = SolidBrush(0xFF126A62)
         });
         body.Children.Add(new TextBlock
         {
             Text = "Wähle je Kategorie: jeden Konflikt prüfen, links, rechts oder beide behalten. Ist »Beide behalten« nicht möglich, wird der Konflikt zur Prüfung geöffnet. Für Notizen ist auch die neueste Version verfügbar.",
             FontSize = 12,
-            Foreground = SolidBrush(4284774000u),
+            Foreground = SolidBrush(0xFF647670),
             TextWrapping = TextWrapping.Wrap
         });
 
@@ -733,8 +733,8 @@ public partial class MainWindow : Window
             [!RangeBase.ValueProperty] = new Binding("Progress"),
             Maximum = 100,
             Height = 4,
-            Foreground = SolidBrush(4279396962u),
-            Background = SolidBrush(4293521129u)
+            Foreground = SolidBrush(0xFF126A62),
+            Background = SolidBrush(0xFFE9EEE9)
         });
 
         var statusGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -797,8 +797,8 @@ public partial class MainWindow : Window
         return new Border
         {
             [Grid.RowProperty] = 2,
-            Background = SolidBrush(uint.MaxValue),
-            BorderBrush = SolidBrush(4292666590u),
+            Background = SolidBrush(0xFFFFFFFF),
+            BorderBrush = SolidBrush(0xFFDCE4DE),
             BorderThickness = new Thickness(0, 1, 0, 0),
             Padding = new Thickness(32, 17),
             Child = footer
