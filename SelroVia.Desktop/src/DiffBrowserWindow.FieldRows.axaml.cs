@@ -15,7 +15,7 @@ public partial class DiffBrowserWindow : Window
     /// Every row builds all three cards, and the bound ShowSides and HasMiddle flags of a ComparisonFieldRow decide which
     /// ones appear, so one template serves both paired and single-value entries.
     /// </summary>
-    private static Control BuildDiffRow()
+    private static Control BuildComparisonFieldRow()
     {
         // Cards sit in columns 0, 2 and 4, with 12-pixel gutters between them.
         var grid = new Grid

@@ -442,22 +442,22 @@ public partial class DiffBrowserWindow : Window
         subtitle.Bind(TextBlock.TextProperty, new Binding(sidePath + ".Context"));
         panel.Children.Add(subtitle);
 
-        var meta = new TextBlock
+        var modified = new TextBlock
         {
             FontSize = 11,
             Foreground = Argb(0xFF617568)
         };
-        meta.Bind(TextBlock.TextProperty, new Binding(sidePath + ".Modified"));
-        panel.Children.Add(meta);
+        modified.Bind(TextBlock.TextProperty, new Binding(sidePath + ".Modified"));
+        panel.Children.Add(modified);
 
-        var state = new TextBlock
+        var tags = new TextBlock
         {
             FontSize = 11,
             Foreground = Argb(0xFF126A62),
             TextWrapping = TextWrapping.Wrap
         };
-        state.Bind(TextBlock.TextProperty, new Binding(sidePath + ".Tags"));
-        panel.Children.Add(state);
+        tags.Bind(TextBlock.TextProperty, new Binding(sidePath + ".Tags"));
+        panel.Children.Add(tags);
 
         card.Child = panel;
         return card;

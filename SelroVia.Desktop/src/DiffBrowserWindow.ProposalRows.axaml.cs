@@ -10,11 +10,11 @@ namespace SelroVia.Desktop;
 
 public partial class DiffBrowserWindow : Window
 {
-    private static IDataTemplate CreateConflictItemTemplate() => PageRowTemplate;
+    private static IDataTemplate CreateConflictItemTemplate() => ConflictItemTemplate;
 
     private static IDataTemplate CreateDiffRowTemplate() => DiffLineTemplate;
 
-    private static IDataTemplate CreateComparisonFieldTemplate() => new FuncDataTemplate<ComparisonFieldRow>((_, _) => BuildDiffRow());
+    private static IDataTemplate CreateComparisonFieldTemplate() => new FuncDataTemplate<ComparisonFieldRow>((_, _) => BuildComparisonFieldRow());
 
     private static IDataTemplate CreateProposalRowTemplate() => new FuncDataTemplate<ProposalRow>((_, _) => BuildProposalRow());
 

@@ -14,14 +14,14 @@ public partial class DiffBrowserWindow : Window
     /// Bindings resolve by name against each item, so items need Number, Kind, RowName, Decision and
     /// StateBackground, as DiffItem has them.
     /// </summary>
-    private static readonly FuncDataTemplate<object> PageRowTemplate = new((_, _) => BuildPageRow());
+    private static readonly FuncDataTemplate<object> ConflictItemTemplate = new((_, _) => BuildConflictItem());
 
     /// <summary>
     /// Items need Left, Right, LeftBackground and RightBackground, as DiffRow has them.
     /// </summary>
     private static readonly FuncDataTemplate<object> DiffLineTemplate = new((_, _) => BuildDiffLine());
 
-    private static Control BuildPageRow()
+    private static Control BuildConflictItem()
     {
         var grid = new Grid
         {
@@ -35,14 +35,14 @@ public partial class DiffBrowserWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         });
 
-        var status = new TextBlock
+        var kind = new TextBlock
         {
             [!TextBlock.TextProperty] = new Binding("Kind"),
             FontSize = 11,
             VerticalAlignment = VerticalAlignment.Center
         };
-        Grid.SetColumn(status, 1);
-        grid.Children.Add(status);
+        Grid.SetColumn(kind, 1);
+        grid.Children.Add(kind);
 
         var title = new TextBlock
         {
@@ -58,7 +58,7 @@ public partial class DiffBrowserWindow : Window
         Grid.SetColumn(title, 2);
         grid.Children.Add(title);
 
-        var summary = new TextBlock
+        var decision = new TextBlock
         {
             [!TextBlock.TextProperty] = new Binding("Decision"),
             FontSize = 10,
@@ -66,8 +66,8 @@ public partial class DiffBrowserWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.Wrap
         };
-        Grid.SetColumn(summary, 3);
-        grid.Children.Add(summary);
+        Grid.SetColumn(decision, 3);
+        grid.Children.Add(decision);
 
         return new Border
         {
@@ -100,7 +100,7 @@ public partial class DiffBrowserWindow : Window
             }
         });
 
-        var newSide = new Border
+        var rightSide = new Border
         {
             [!Border.BackgroundProperty] = new Binding("RightBackground"),
             Padding = new Thickness(12, 4, 12, 4),
@@ -112,8 +112,8 @@ public partial class DiffBrowserWindow : Window
                 FontSize = 14
             }
         };
-        Grid.SetColumn(newSide, 4);
-        grid.Children.Add(newSide);
+        Grid.SetColumn(rightSide, 4);
+        grid.Children.Add(rightSide);
 
         return grid;
     }

@@ -387,9 +387,9 @@ public partial class MainWindow : Window
         string letter,
         string fileNamePath,
         string filePath,
-        string summaryPath,
-        string statusPath,
-        string selectCommandPath,
+        string metadataPath,
+        string statsPath,
+        string chooseCommandPath,
         string browseCommandPath,
         string browseButtonName,
         NameScope nameScope)
@@ -429,7 +429,7 @@ public partial class MainWindow : Window
         // MinHeight keeps both cards aligned while a summary is still empty.
         card.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding(summaryPath),
+            [!TextBlock.TextProperty] = new Binding(metadataPath),
             FontSize = 12,
             Foreground = SolidBrush(0xFF65776D),
             TextWrapping = TextWrapping.Wrap,
@@ -453,7 +453,7 @@ public partial class MainWindow : Window
 
         card.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding(statusPath),
+            [!TextBlock.TextProperty] = new Binding(statsPath),
             FontSize = 11,
             Foreground = SolidBrush(0xFF126A62),
             TextWrapping = TextWrapping.Wrap
@@ -462,7 +462,7 @@ public partial class MainWindow : Window
         card.Children.Add(new Button
         {
             Content = "Datei auswählen …",
-            [!Button.CommandProperty] = new Binding(selectCommandPath),
+            [!Button.CommandProperty] = new Binding(chooseCommandPath),
             Classes = { "secondary" },
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center
