@@ -1,6 +1,6 @@
 namespace SelroVia.Core;
 
-/// <summary>Otomatik birleştirme sayacı kümesi; `total` toplamdan türetilir.</summary>
+/// <summary>Counters of automatic merging for one category; Total is derived from the sum.</summary>
 public sealed record AutomaticCounts
 {
     /// <summary>
@@ -10,11 +10,11 @@ public sealed record AutomaticCounts
     public int Common { get; init; }
     public int RightOnly { get; init; }
 
-    /// <summary>Otomatik toplamı.</summary>
+    /// <summary>Automatic total.</summary>
     public int Total => LeftOnly + Common + RightOnly;
 }
 
-/// <summary>Otomatik birleştirme sayaçları ve kategori ayrımı.</summary>
+/// <summary>Counters of automatic merging, in total and per category.</summary>
 public sealed record AutomaticMergeStats
 {
     /// <summary>
@@ -25,9 +25,9 @@ public sealed record AutomaticMergeStats
     public int Common { get; init; }
     public int RightOnly { get; init; }
 
-    /// <summary>Otomatik toplamı.</summary>
+    /// <summary>Automatic total.</summary>
     public int Total => LeftOnly + Common + RightOnly;
 
-    /// <summary>Kategori sayaçları; verilmezse boş sözlük.</summary>
+    /// <summary>Counters per category; an empty dictionary when none are given.</summary>
     public Dictionary<string, AutomaticCounts> Categories { get; init; } = new();
 }

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace SelroVia.Core;
 
-/// <summary>En olay (event) satırı — bridge stdout'una bu biçimde yazılır.</summary>
+/// <summary>One event line, as the bridge writes it to its standard output.</summary>
 public sealed record BridgeEvent
 {
     /// <summary>

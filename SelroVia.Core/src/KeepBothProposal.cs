@@ -1,18 +1,18 @@
 namespace SelroVia.Core;
 
-/// <summary>İki tarafı da koruma önerisi ciriti.</summary>
+/// <summary>Proposal for keeping both sides.</summary>
 public sealed record KeepBothProposal
 {
-    /// <summary>Öneri kullanılabilir mi?</summary>
+    /// <summary>Whether the proposal can be used.</summary>
     public bool Available { get; init; }
-    /// <summary>Öneri özeti.</summary>
+    /// <summary>Summary of the proposal.</summary>
     public string Summary { get; init; } = "";
-    /// <summary>Yapılacak eşleme girdileri.</summary>
-    public ProposalEntry[] Entries { get; init; } = System.Array.Empty<ProposalEntry>();
-    /// <summary>Dolu yuvalar.</summary>
-    public int[] OccupiedSlots { get; init; } = System.Array.Empty<int>();
-    /// <summary>Boş yuvalar.</summary>
-    public int[] FreeSlots { get; init; } = System.Array.Empty<int>();
-    /// <summary>Eşleşen varolan yuva, yoksa null.</summary>
+    /// <summary>Entries to be written.</summary>
+    public ProposalEntry[] Entries { get; init; } = Array.Empty<ProposalEntry>();
+    /// <summary>Occupied slots.</summary>
+    public int[] OccupiedSlots { get; init; } = Array.Empty<int>();
+    /// <summary>Free slots.</summary>
+    public int[] FreeSlots { get; init; } = Array.Empty<int>();
+    /// <summary>The matching existing slot, or null.</summary>
     public int? ExistingSlot { get; init; }
 }

@@ -491,7 +491,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The card is hidden until HasAutomaticMerge is true.
+    /// The card is hidden until HasAutomaticStats is true.
     /// </summary>
     private Control BuildAutomaticMergeOverview(NameScope nameScope)
     {
@@ -564,7 +564,7 @@ public partial class MainWindow : Window
         });
         overview.Children.Add(columnHeaders);
 
-        // Each item in AutomaticMergeRows is expected to be an AutomaticMergeRow, because the
+        // Each item in AutomaticRows is expected to be an AutomaticMergeRow, because the
         // template is typed to it.
         overview.Children.Add(new ItemsControl
         {
@@ -667,8 +667,8 @@ public partial class MainWindow : Window
         rulesGrid.Children.Add(CreateRuleLabel("Notizen", 0, 0));
         rulesGrid.Children.Add(CreateRuleLabel("Markierungen", 0, 2));
         rulesGrid.Children.Add(CreateRuleLabel("Lesezeichen", 0, 4));
-        // Notes bind to their own list, NoteConflictChoices, because notes offer an extra choice
-        // the other categories don't. The others share ConflictChoices.
+        // Notes bind to their own list, NotePolicies, because notes offer an extra choice
+        // the other categories don't. The others share SidePolicies.
         rulesGrid.Children.Add(CreateRuleComboBox("NotePolicies", "NotesPolicy", 2, 0));
         rulesGrid.Children.Add(CreateRuleComboBox("SidePolicies", "MarkingsPolicy", 2, 2));
         rulesGrid.Children.Add(CreateRuleComboBox("SidePolicies", "BookmarksPolicy", 2, 4));
@@ -765,7 +765,7 @@ public partial class MainWindow : Window
             Spacing = 10,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // Cancel is shown by CanCancel, while Compare and Merge are shown by IsIdle. Both states
+        // Cancel is shown by IsBusy, while Compare and Merge are shown by IsIdle. Both states
         // can hold at once, and both can be false, which leaves no button visible.
         actions.Children.Add(new Button
         {

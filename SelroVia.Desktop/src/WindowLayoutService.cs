@@ -36,7 +36,7 @@ public sealed record WindowLayout
         double.IsFinite(FrameHeight) && FrameHeight is >= 0 and <= 512;
 }
 
-/// <summary>Small atomic keyed store, safe for concurrent SELROVIA process instances.</summary>
+/// <summary>Small atomic keyed store, safe for concurrent SelroVia process instances.</summary>
 public sealed partial class WindowLayoutStore
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
