@@ -42,7 +42,7 @@ public partial class CreditsWindow : Window
         try
         {
             // A false result and a thrown exception both fall through to the same note.
-            var opened = await launch(new Uri("https://code.example/jbeispiel/go-library-merger"));
+            var opened = await launch(new Uri(RepositoryUrl));
             if (opened) return;
         }
         catch (Exception)

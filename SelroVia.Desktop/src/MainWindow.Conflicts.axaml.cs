@@ -3,6 +3,7 @@ using Avalonia.Interactivity;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using SelroVia.Core;
+using SelroVia.Desktop.ViewModels;
 using System.Text.Json;
 
 namespace SelroVia.Desktop;
@@ -15,7 +16,7 @@ public partial class MainWindow : Window
 	/// </summary>
 	private async Task<ConflictResolution?> PromptConflictsAsync(BridgeEvent message, bool readOnly, CancellationToken token)
 	{
-		var viewModel = new ViewModels.DiffBrowserViewModel(message.Conflicts ?? Array.Empty<BridgeEvent>(), readOnly);
+		var viewModel = new DiffBrowserViewModel(message.Conflicts ?? Array.Empty<BridgeEvent>(), readOnly);
 		if (!readOnly && viewModel.CanConfirm)
 		{
 			return viewModel.Resolution;

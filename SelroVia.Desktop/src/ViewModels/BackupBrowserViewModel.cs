@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
@@ -74,7 +75,7 @@ public sealed class BackupBrowserViewModel : ObservableObject
             _ = LoadPageAsync(0);
         }
     }
-    public System.Collections.Generic.IEnumerable<InspectionColumn> Columns => SelectedTable?.Columns ?? Array.Empty<InspectionColumn>();
+    public IEnumerable<InspectionColumn> Columns => SelectedTable?.Columns ?? Array.Empty<InspectionColumn>();
     public InspectionRecord[] Rows { get => rows; private set => Set(ref rows, value); }
     public bool Loading { get => loading; private set => Set(ref loading, value); }
     public bool PageLoading

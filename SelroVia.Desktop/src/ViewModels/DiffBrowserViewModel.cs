@@ -1,3 +1,7 @@
+using System.Collections.ObjectModel;
+using System.Globalization;
+using SelroVia.Core;
+
 namespace SelroVia.Desktop.ViewModels;
 
 public sealed class DiffBrowserViewModel : ObservableObject
@@ -6,7 +10,7 @@ public sealed class DiffBrowserViewModel : ObservableObject
     private bool onlyChanges;
     private string search = "";
     private bool editNotes = true;
-    public DiffBrowserViewModel(SelroVia.Core.BridgeEvent[] messages, bool readOnly)
+    public DiffBrowserViewModel(BridgeEvent[] messages, bool readOnly)
     {
         IsReadOnly = readOnly;
         // Items are numbered from 1 in message order. That order also decides which earlier
@@ -44,7 +48,7 @@ public sealed class DiffBrowserViewModel : ObservableObject
         NextCommand = new(() => Selected = Items.FirstOrDefault(x => x.Choice is null) ?? Selected, () => !IsReadOnly && Items.Any(x => x.Choice is null));
         RebuildNoteCommand = new(() => Selected?.MergedEditor.UseSuggestion(), () => CanEditNotes);
     }
-    public System.Collections.ObjectModel.ObservableCollection<DiffItem> Items { get; }
+    public ObservableCollection<DiffItem> Items { get; }
     public IEnumerable<DiffItem> FilteredItems => Items.Where(x =>
         string.IsNullOrWhiteSpace(Search) ||
         (x.Title + ' ' + x.Subtitle + ' ' + x.Left.Context + ' ' + x.Right.Context + ' ' + x.Left.Body + ' ' + x.Right.Body)
@@ -130,14 +134,13 @@ public sealed class DiffBrowserViewModel : ObservableObject
                     string right = item.Right.Fields.GetValueOrDefault(key, "—");
                     var values = proposal.Select(row =>
                     {
-                        string source = row.SourceLabel;
                         // Slots are zero-based and shown one-based. Only the right-side proposal
                         // row gets the computed suggestion; other rows show their stored field
                         // value.
                         string value = row.Source == "right" && key == "Lesezeichenplatz" && SuggestedBookmarkSlot is int slot
-                            ? (slot + 1).ToString(System.Globalization.CultureInfo.InvariantCulture)
+                            ? (slot + 1).ToString(CultureInfo.InvariantCulture)
                             : row.Entry.Fields.GetValueOrDefault(key, "—");
-                        return new { Source = source, Value = value };
+                        return new { Source = row.SourceLabel, Value = value };
                     }).ToArray();
                     // When all proposal rows agree, one value is shown. Otherwise each distinct
                     // value gets its own line, prefixed with its sources in ordinal order and
@@ -163,7 +166,7 @@ public sealed class DiffBrowserViewModel : ObservableObject
     /// While notes are editable, the diff is rebuilt from the live editor texts instead of the
     /// stored TextRows. CanEditNotes implies Selected is not null.
     /// </summary>
-    public IEnumerable<SelroVia.Core.DiffRow> TextRows => (CanEditNotes ? SelroVia.Core.ReadableDiff.Lines(Selected!.LeftEditor.Text, Selected.RightEditor.Text) : Selected?.TextRows ?? []).Where(x => !OnlyChanges || x.Changed);
+    public IEnumerable<DiffRow> TextRows => (CanEditNotes ? ReadableDiff.Lines(Selected!.LeftEditor.Text, Selected.RightEditor.Text) : Selected?.TextRows ?? []).Where(x => !OnlyChanges || x.Changed);
     public string BothChoiceLabel => ShowMergedNote ? "Texte zusammenführen" : "Beide behalten";
     public string ProposalActionHint => "Vorschau · Mit »" + BothChoiceLabel + "« auswählen";
     public string CenterHeading => IsAutomaticSelection ? "AUTOMATISCHE ÜBERNAHME" :
@@ -175,13 +178,13 @@ public sealed class DiffBrowserViewModel : ObservableObject
         {
             DiffItem? item = Selected;
             if (item is null || item.Message.Category != "notes") return "";
-            return SelroVia.Core.NoteContainment.Compare(item.LeftEditor.Text, item.RightEditor.Text) switch
+            return NoteContainment.Compare(item.LeftEditor.Text, item.RightEditor.Text) switch
             {
-                SelroVia.Core.NoteTextRelation.Equal =>
+                NoteTextRelation.Equal =>
                     "Beide Notiztexte sind identisch. Prüfe Titel, Tags und Bezug, bevor du eine Version wählst.",
-                SelroVia.Core.NoteTextRelation.LeftContainsRight =>
+                NoteTextRelation.LeftContainsRight =>
                     "Links enthält bereits den vollständigen rechten Notiztext. Vorschlag: Links behalten. Prüfe dazu auch Titel, Tags und Bezug.",
-                SelroVia.Core.NoteTextRelation.RightContainsLeft =>
+                NoteTextRelation.RightContainsLeft =>
                     "Rechts enthält bereits den vollständigen linken Notiztext. Vorschlag: Rechts behalten. Prüfe dazu auch Titel, Tags und Bezug.",
                 _ => ""
             };
@@ -289,7 +292,7 @@ public sealed class DiffBrowserViewModel : ObservableObject
     /// </summary>
     public Dictionary<string, string> Choices => Items.ToDictionary(x => x.Message.Key,
         x => x.Choice ?? throw new InvalidOperationException("Es fehlen Entscheidungen."));
-    public SelroVia.Core.ConflictResolution Resolution => new()
+    public ConflictResolution Resolution => new()
     {
         Choices = Choices,
         NoteEdits = Items.Select(x => (x.Message.Key, Current: x.ExportEdits()))
@@ -303,7 +306,7 @@ public sealed class DiffBrowserViewModel : ObservableObject
         // Choosing "both" for an editable note passes the merged editor text through the merger
         // before the choice is stored.
         if (side == "both" && current.CanEditNotes)
-            current.MergedEditor.Text = SelroVia.Core.NoteTextMerger.Merge(
+            current.MergedEditor.Text = NoteTextMerger.Merge(
                 current.MergedEditor.Text, "");
         current.Choice = side;
         Changed(nameof(Summary)); Changed(nameof(CanConfirm)); Changed(nameof(SelectionDecision));
@@ -312,7 +315,7 @@ public sealed class DiffBrowserViewModel : ObservableObject
         Changed(nameof(IsLeftSelected)); Changed(nameof(IsRightSelected)); Changed(nameof(IsBothSelected));
         // Moving on uses the filtered list. If the chosen item is last or hidden by the search,
         // the selection stays where it is.
-        System.Collections.Generic.List<DiffItem> visible = FilteredItems.ToList();
+        var visible = FilteredItems.ToList();
         int index = visible.IndexOf(current);
         if (index >= 0 && index + 1 < visible.Count) Selected = visible[index + 1];
         Refresh();

@@ -140,12 +140,12 @@ public sealed class MainViewModel : ObservableObject
     public string AutomaticSourceSummary => AutomaticStats is { } stats ? $"Aus links: {stats.LeftOnly + stats.Common:N0} · Aus rechts: {stats.RightOnly + stats.Common:N0} · Davon in beiden vorhanden: {stats.Common:N0} (im Ergebnis einmal gezählt)" : "";
 
     public IReadOnlyList<AutomaticMergeRow> AutomaticRows => AutomaticStats is { } stats
-        ? [.. new[] { ("notes", "Notizen"), ("markings", "Markierungen"), ("bookmarks", "Lesezeichen"), ("inputFields", "Eingabefelder"), ("playlists", "Playlist-Einträge") }
+        ? [.. new (string Key, string Label)[] { ("notes", "Notizen"), ("markings", "Markierungen"), ("bookmarks", "Lesezeichen"), ("inputFields", "Eingabefelder"), ("playlists", "Playlist-Einträge") }
             .Select(category =>
             {
                 // A category missing from the stats shows as zero rows.
-                var counts = stats.Categories.GetValueOrDefault(category.Item1) ?? new AutomaticCounts();
-                return new AutomaticMergeRow(category.Item2, counts.LeftOnly, counts.Common, counts.RightOnly);
+                var counts = stats.Categories.GetValueOrDefault(category.Key) ?? new AutomaticCounts();
+                return new AutomaticMergeRow(category.Label, counts.LeftOnly, counts.Common, counts.RightOnly);
             }),
             new AutomaticMergeRow("Gesamt", stats.LeftOnly, stats.Common, stats.RightOnly)]
         : [];
