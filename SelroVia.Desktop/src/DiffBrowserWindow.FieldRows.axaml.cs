@@ -12,8 +12,9 @@ public partial class DiffBrowserWindow : Window
     private const string ValueHeaderFg = "#64796B";
 
     /// <summary>
-    /// Every row builds all three cards, and the bound ShowSides and HasMiddle flags of a ComparisonFieldRow decide which
-    /// ones appear, so one template serves both paired and single-value entries.
+    /// Every row builds all three cards, and the bound ShowSides and HasMiddle flags of a
+    /// ComparisonFieldRow decide which ones appear, so one template serves both paired and
+    /// single-value entries.
     /// </summary>
     private static Control BuildComparisonFieldRow()
     {

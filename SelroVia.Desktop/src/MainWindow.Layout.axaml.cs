@@ -594,7 +594,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// A row of the automatic-merge card, laid out by the AutomaticMergeRow template of MainWindow.axaml.
+    /// A row of the automatic-merge card, laid out by the AutomaticMergeRow template of
+    /// MainWindow.axaml.
     /// </summary>
     private Control BuildAutomaticMergeRow(AutomaticMergeRow row) => DataTemplates[0].Build(row)!;
 
